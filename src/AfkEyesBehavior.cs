@@ -114,9 +114,6 @@ namespace AfkEyes
             }
             catch (System.Exception ex)
             {
-                // Clearing the flag makes the next frame recheck IsExpressing before overriding
-                // again.
-                afkSustaining = false;
                 if (!overrideMissingLogged)
                 {
                     overrideMissingLogged = true;
