@@ -122,11 +122,12 @@ namespace AfkEyes
             deadScratch.Clear();
             // Runs every frame so labels face the camera; destroyed avatars or labels are
             // collected and removed after the loop, since a dictionary cannot change while it is
-            // being enumerated.
+            // being enumerated. A label left without its avatar is destroyed with it.
             foreach (KeyValuePair<PlayerAvatar, TextMeshPro> kv in labels)
             {
                 if (kv.Key == null || kv.Value == null)
                 {
+                    if (kv.Value != null) Destroy(kv.Value.gameObject);
                     deadScratch.Add(kv.Key);
                     continue;
                 }

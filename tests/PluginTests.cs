@@ -142,6 +142,12 @@ public class PluginTests
         Receive(2, 0);
         Frames(0.3f);
         Assert.Null(Label);
+
+        Receive(2, 1);
+        Frames(0.3f);
+        Object.Destroy(Object.FindObjectsOfType<PlayerAvatar>().Single(a => a != local).gameObject);
+        Frames(0.1f);
+        Assert.Null(Label);
     }
 
     [Theory]
