@@ -110,7 +110,7 @@ namespace AfkEyes
             {
                 // The override must be reapplied every frame to keep the eyes closed; 100 is
                 // passed as the second argument.
-                Traverse.Create(expression).Method("OverrideExpressionSet", (object)index, 100f).GetValue();
+                Traverse.Create(expression).Method("OverrideExpressionSet", index, 100f).GetValue();
             }
             catch (System.Exception ex)
             {
