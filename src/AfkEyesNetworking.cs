@@ -187,7 +187,6 @@ namespace AfkEyes
                 if (!tmp.gameObject.activeSelf) tmp.gameObject.SetActive(true);
             }
 
-            deadScratch.Clear();
             // Labels are hidden, not destroyed, so they can be reused when the player goes AFK
             // again.
             foreach (KeyValuePair<PlayerAvatar, TextMeshPro> kv in labels)
@@ -195,7 +194,6 @@ namespace AfkEyes
                 if (!active.Contains(kv.Key) && kv.Value != null && kv.Value.gameObject.activeSelf)
                     kv.Value.gameObject.SetActive(false);
             }
-            deadScratch.Clear();
         }
 
         private static int ActorOf(PlayerAvatar avatar)
