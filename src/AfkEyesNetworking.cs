@@ -182,7 +182,7 @@ namespace AfkEyes
                 if (!afkSince.TryGetValue(actor, out float t) || Time.time - t > EntryTimeout) continue;
 
                 active.Add(avatar);
-                TextMeshPro tmp = Ensure(avatar);
+                TextMeshPro tmp = EnsureLabel(avatar);
                 tmp.transform.position = avatar.transform.position + Vector3.up * LabelHeight;
                 if (!tmp.gameObject.activeSelf) tmp.gameObject.SetActive(true);
             }
@@ -208,7 +208,7 @@ namespace AfkEyes
             catch { return -1; }
         }
 
-        private TextMeshPro Ensure(PlayerAvatar avatar)
+        private TextMeshPro EnsureLabel(PlayerAvatar avatar)
         {
             if (labels.TryGetValue(avatar, out TextMeshPro tmp) && tmp != null) return tmp;
             GameObject go = new GameObject("AfkEyesLabel");
