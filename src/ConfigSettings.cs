@@ -7,9 +7,9 @@ namespace AfkEyes
         /// <summary>
         /// Null until Bind runs; readers check for null before use.
         /// </summary>
-        public static ConfigEntry<bool> Enabled { get; private set; } = null!;
-        public static ConfigEntry<float> AfkSeconds { get; private set; } = null!;
-        public static ConfigEntry<int> ClosedEyesIndex { get; private set; } = null!;
+        public static ConfigEntry<bool> Enabled { get; private set; }
+        public static ConfigEntry<float> AfkSeconds { get; private set; }
+        public static ConfigEntry<int> ClosedEyesIndex { get; private set; }
 
         public static void Bind(ConfigFile config)
         {
